@@ -99,14 +99,14 @@ public sealed class ImpactSampleMod : Mod
             }
 
             EntityId anchor = Spawn.FindByName("Altar").FirstOrDefault();
-            if (anchor.IsNone || Spawn.Inspect(anchor) is not { } info0)
+            if (anchor.IsNone || Spawn.Inspect(anchor) is not { } anchorInfo)
             {
                 Log.Warn("impactsample: no anchor; demo skipped");
                 return;
             }
 
             WorldPosition run = new(
-                info0.Position.X + 80, info0.Position.Y + 1, info0.Position.Z - 80);
+                anchorInfo.Position.X + 80, anchorInfo.Position.Y + 1, anchorInfo.Position.Z - 80);
 
             _signals.Clear();
             EntityId made = await Abilities.RunProgram(
